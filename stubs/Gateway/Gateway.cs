@@ -1,6 +1,8 @@
 // Stand-in for the payment gateway, which can't be had here: a plain HTTP server on loopback that
 // answers each V_XML request from what it was sent. It is no payment processor: it checks card
-// numbers with the Luhn rule only, and keeps what it has answered in memory while it runs.
+// numbers with the Luhn rule only, and keeps what it has answered, and the files uploaded to it,
+// in memory while it runs. A file is downloaded by its name with any extension: an upload of
+// batch.zip is downloaded as batch.csv or batch.zip.
 //
 //   mono Gateway.exe [prefix]     (prefix defaults to http://127.0.0.1:47631/, the address in
 //                                  the client's melnoLia.xml)
@@ -24,6 +26,8 @@ namespace melnoLia.Gateway
     private readonly HttpListener listener = new HttpListener();
     /// <summary>The result given to each command and merchant reference: code, then description.</summary>
     private readonly Dictionary<string, string[]> answered = new Dictionary<string, string[]>();
+    /// <summary>The zip files uploaded, by their name without extension.</summary>
+    private readonly Dictionary<string, byte[]> files = new Dictionary<string, byte[]>();
     private readonly byte[] macKey = new byte[32];
 
     public static void Main(string[] args)
@@ -63,14 +67,55 @@ namespace melnoLia.Gateway
       }
     }
 
+    /// <summary>
+    /// The upload and download paths exchange files; any other path takes a V_XML request.
+    /// </summary>
     private void Answer(HttpListenerContext context)
     {
+      HttpListenerRequest request = context.Request;
+      string name = Path.GetFileNameWithoutExtension(request.QueryString["FileName"] ?? "");
       byte[] reply;
-      using (StreamReader body = new StreamReader(context.Request.InputStream, Encoding.UTF8))
-        reply = Encoding.UTF8.GetBytes(Vxml(body.ReadToEnd()));
-      context.Response.ContentType = "text/xml; charset=utf-8";
+      using (MemoryStream body = new MemoryStream())
+      {
+        request.InputStream.CopyTo(body);
+        // One request at a time, so what is kept stays whole.
+        lock (files)
+        {
+          if (request.Url.AbsolutePath.EndsWith("/upload"))
+            reply = Encoding.UTF8.GetBytes(Upload(request, name, body.ToArray()));
+          else if (request.Url.AbsolutePath.EndsWith("/download"))
+            reply = files.ContainsKey(name) ? files[name] : Encoding.UTF8.GetBytes(FileReply(request, "100", "Requested file is not available for download"));
+          else
+            reply = Encoding.UTF8.GetBytes(Vxml(Encoding.UTF8.GetString(body.ToArray())));
+        }
+      }
       context.Response.OutputStream.Write(reply, 0, reply.Length);
       context.Response.Close();
+    }
+
+    /// <summary>
+    /// Keeps the one file of a multipart/form-data body: what lies between the end of its part's
+    /// headers and the closing boundary.
+    /// </summary>
+    private string Upload(HttpListenerRequest request, string name, byte[] body)
+    {
+      if (files.ContainsKey(name))
+        return FileReply(request, "101", "File has already been uploaded");
+      Encoding bytes = Encoding.GetEncoding(28591);
+      string text = bytes.GetString(body);
+      string boundary = "\r\n--" + request.ContentType.Substring(request.ContentType.IndexOf("boundary=") + 9);
+      int start = text.IndexOf("\r\n\r\n") + 4;
+      files[name] = bytes.GetBytes(text.Substring(start, text.LastIndexOf(boundary) - start));
+      return FileReply(request, "0", "Successful");
+    }
+
+    private static string FileReply(HttpListenerRequest request, string code, string description)
+    {
+      XmlDocument reply = new XmlDocument();
+      XmlElement command = reply.CreateElement("FileTransfer");
+      command.SetAttribute("Command", request.QueryString["Command"] ?? "");
+      command.SetAttribute("FileName", request.QueryString["FileName"] ?? "");
+      return Reply(reply, command, code, description, false);
     }
 
     /// <summary>
@@ -98,20 +143,17 @@ namespace melnoLia.Gateway
         }
         string key = name + "/" + merchantReference;
 
-        lock (answered)
+        if (merchantReference != "" && answered.ContainsKey(key))
         {
-          if (merchantReference != "" && answered.ContainsKey(key))
-          {
-            code = answered[key][0];
-            description = answered[key][1];
-            previous = true;
-          }
-          else
-          {
-            description = Result(name, sent, command, ref code);
-            if (merchantReference != "")
-              answered[key] = new string[] { code, description };
-          }
+          code = answered[key][0];
+          description = answered[key][1];
+          previous = true;
+        }
+        else
+        {
+          description = Result(name, sent, command, ref code);
+          if (merchantReference != "")
+            answered[key] = new string[] { code, description };
         }
       }
       catch (Exception e)
@@ -119,8 +161,12 @@ namespace melnoLia.Gateway
         description = "Invalid request: " + e.Message;
       }
 
-      XmlElement root = reply.CreateElement("V_XML");
-      reply.AppendChild(root).AppendChild(command);
+      return Reply(reply, command, code, description, previous);
+    }
+
+    private static string Reply(XmlDocument reply, XmlElement command, string code, string description, bool previous)
+    {
+      reply.AppendChild(reply.CreateElement("V_XML")).AppendChild(command);
       XmlElement result = (XmlElement)command.AppendChild(reply.CreateElement("Result"));
       result.SetAttribute("Code", code);
       result.SetAttribute("Source", "Gateway");
