@@ -5,9 +5,9 @@ namespace melnoLia.Client.Internal
 {
   /// <summary>
   /// One reply: a V_XML root holding the command element, whose Result child carries the Code,
-  /// Source, Description and Previous of the result. A reply made by the client itself carries
-  /// only a code and a description. The constructors raise a ResultException when the action
-  /// says so: code 255 always, any other code but 0 under ResultExceptionOnUnsuccessful.
+  /// Source, Description and Previous of the result. A reply made by the client itself carries a
+  /// code, a description and a source only. The constructors raise a ResultException when the
+  /// action says so: code 255 always, any other code but 0 under ResultExceptionOnUnsuccessful.
   /// </summary>
   internal class VxmlReader
   {
