@@ -427,6 +427,7 @@ namespace melnoLia.Client
     private VxmlReader PrivateDownload(string pathFileName)
     {
       string internalResult = "";
+      string tempFileName = null;
       try
       {
         // Checked before any request is made, so an empty name never reaches the server.
@@ -456,7 +457,7 @@ namespace melnoLia.Client
 
 
         // Get response from URL
-        string tempFileName = System.IO.Path.GetTempFileName();
+        tempFileName = System.IO.Path.GetTempFileName();
 
         string fullPath = CurrentSettings.RequestURI(gateway, downloadPath);
         Logging.DebugWriteLine("Download from {0} to {1}", fullPath, tempFileName);
@@ -569,6 +570,13 @@ namespace melnoLia.Client
       catch (Exception e)
       {
         return new VxmlReader(255, e.Message, resultExceptionAction, e);
+      }
+      finally
+      {
+        // Left behind only when the download or the unzipping failed; File.Delete ignores a file
+        // that is gone.
+        if (tempFileName != null)
+          File.Delete(tempFileName);
       }
 
       // Reached on success and on a V_XML error; an empty result string means the file was saved.

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Security.Cryptography.X509Certificates;
 using Xunit;
 
 namespace melnoLia.Client.Tests
@@ -58,7 +59,7 @@ namespace melnoLia.Client.Tests
     }
 
     [Fact]
-    public void ClientCertificateIsTakenFromTheFile()
+    public void ClientCertificateIsTakenFromTheFileOrTheStore()
     {
       using (new Settings("//GATEWAY[@Name='Local']/ClientAuthentication", "yes")
         .Set("//GATEWAY[@Name='Local']/CertificatePath", Path.Combine(new Enterprise().getClientHome(), "data"))
@@ -77,6 +78,35 @@ namespace melnoLia.Client.Tests
           Assert.Throws<ResultException>(() => enterprise.execute()).Message);
         Assert.Contains("No available issued client certificate",
           Assert.Throws<ResultException>(() => new FileTransfer("Local", otherID).Upload(Path.Combine(folder, name + ".csv"))).Message);
+      }
+
+      // The machine store: an expired certificate is refused, and one registered under the ID in
+      // upper case within braces is found.
+      X509Store store = new X509Store(StoreName.My, StoreLocation.LocalMachine);
+      store.Open(OpenFlags.ReadWrite);
+      X509Certificate2 expired = new X509Certificate2(Path.Combine(new Enterprise().getClientHome(), "data", "expired.cer"));
+      X509Certificate2 braced = new X509Certificate2(Path.Combine(new Enterprise().getClientHome(), "data", "braced.cer"));
+      store.Add(expired);
+      store.Add(braced);
+      try
+      {
+        using (new Settings("//GATEWAY[@Name='Local']/ClientAuthentication", "yes")
+          .Set("//GATEWAY[@Name='Local']/CertificateSource", "certificatestore"))
+        {
+          Enterprise enterprise = new Enterprise("Local", "3e9d1c74-5a2b-4f80-b6e1-7c0a9d2f4e35");
+          enterprise.ping("0b5a7c2e-1f3d-4e6a-8b9c-0d1e2f3a4b5c", "Test");
+          Assert.Contains("Client Certificate is not valid", Assert.Throws<ResultException>(() => enterprise.execute()).Message);
+
+          enterprise = new Enterprise("Local", "8a4f2c61-d03b-4e97-a5c8-1b6e2d7f9034");
+          enterprise.ping("0b5a7c2e-1f3d-4e6a-8b9c-0d1e2f3a4b5c", "Test");
+          Assert.Equal(ResultStatus.Successful, enterprise.execute());
+        }
+      }
+      finally
+      {
+        store.Remove(expired);
+        store.Remove(braced);
+        store.Close();
       }
     }
   }

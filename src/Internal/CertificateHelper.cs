@@ -114,8 +114,8 @@ namespace melnoLia.Client.Internal
       certStore.Open(OpenFlags.ReadOnly);
 
       X509Certificate2Collection cars = certStore.Certificates.Find(X509FindType.FindBySubjectName, subjectCN, false);
-      // Falls back to the ID in upper case within braces; the CN comparison below still uses the
-      // plain text, so certificates found only this way are not accepted.
+      // Falls back to the ID in upper case within braces, and the CN comparison below accepts
+      // either form.
       if (cars.Count == 0) // CertID might be registered as upper case GUID
         cars = certStore.Certificates.Find(X509FindType.FindBySubjectName, "{" + subjectCN.ToUpper() + "}", false);
 
@@ -125,10 +125,12 @@ namespace melnoLia.Client.Internal
         while (enumerator.MoveNext())
         {
           X509Certificate2 clientCertTemp = enumerator.Current;
-          if (getSubjectCN(clientCertTemp) == subjectCN)
+          string certCN = getSubjectCN(clientCertTemp);
+          // The last current certificate wins; an expired one is kept only while none is current.
+          if ((certCN == subjectCN || certCN == "{" + subjectCN.ToUpper() + "}") && (IsCurrent(clientCertTemp) || !clientCertValid))
           {
             certClient = clientCertTemp;
-            clientCertValid = true;
+            clientCertValid = IsCurrent(clientCertTemp);
           }
         }
       }
