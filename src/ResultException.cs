@@ -10,14 +10,14 @@ namespace melnoLia.Client
   [Serializable()]
   public sealed class ResultException : ApplicationException
   {
-    private int s_Code;
+    private int code;
     private string description;
 
     public int Code
     {
       get
       {
-        return s_Code;
+        return code;
       }
     }
 
@@ -28,15 +28,15 @@ namespace melnoLia.Client
       {
         // Only codes 1 to 254 map to the format below; 255 has its own fixed value and anything
         // else returns a message instead of a number.
-        if (s_Code <= 0 || s_Code > 255)
-          return "Invalid Exception Result Code:" + s_Code;
-        else if (s_Code == 255)
+        if (code <= 0 || code > ResultCodeConstants.GeneralError)
+          return "Invalid Exception Result Code:" + code;
+        else if (code == ResultCodeConstants.GeneralError)
           return "0x80046000";
         else
         {
           // Two lowercase hex digits padded with zeros, for example code 10 gives "0x8004900a" and
           // code 1 gives "0x80049001".
-          return string.Format("0x800490{0,2:x}", s_Code).Replace(" ", "0");
+          return string.Format("0x800490{0,2:x}", code).Replace(" ", "0");
         }
       }
     }
@@ -63,7 +63,7 @@ namespace melnoLia.Client
       : base("An melnoLia Client exception occured")
     {
       description = "An melnoLia Client exception occured";
-      s_Code = 255;
+      code = ResultCodeConstants.GeneralError;
       this.Source = "melnoLia.Client";
     }
 
@@ -71,7 +71,7 @@ namespace melnoLia.Client
       : base(description)
     {
       this.description = description;
-      s_Code = 255;
+      code = ResultCodeConstants.GeneralError;
       this.Source = "melnoLia.Client";
     }
 
@@ -79,7 +79,7 @@ namespace melnoLia.Client
       : base(description, innerException)
     {
       this.description = description;
-      s_Code = 255;
+      code = ResultCodeConstants.GeneralError;
       this.Source = source;
     }
 
@@ -87,7 +87,7 @@ namespace melnoLia.Client
       : base(description, innerException)
     {
       this.description = description;
-      s_Code = 255;
+      code = ResultCodeConstants.GeneralError;
       this.Source = source;
       this.previous = previous;
     }
@@ -100,7 +100,7 @@ namespace melnoLia.Client
       : base("[" + code.ToString() + "] " + description, innerException)
     {
       this.description = description;
-      s_Code = code;
+      this.code = code;
       this.Source = "melnoLia.Client";
     }
 
@@ -108,7 +108,7 @@ namespace melnoLia.Client
       : base("[" + code.ToString() + "] " + description)
     {
       this.description = description;
-      s_Code = code;
+      this.code = code;
       this.Source = "melnoLia.Client";
     }
 
@@ -116,7 +116,7 @@ namespace melnoLia.Client
       : base("[" + code.ToString() + "] " + description, innerException)
     {
       this.description = description;
-      s_Code = code;
+      this.code = code;
       this.Source = source;
     }
 
@@ -124,7 +124,7 @@ namespace melnoLia.Client
       : base("[" + code.ToString() + "] " + description, innerException)
     {
       this.description = description;
-      s_Code = code;
+      this.code = code;
       this.Source = source;
       this.previous = previous;
     }
@@ -137,7 +137,7 @@ namespace melnoLia.Client
     internal ResultException(SerializationInfo info, StreamingContext context)
       : base(info, context)
     {
-      s_Code = (int)info.GetValue("Code", typeof(int));
+      code = (int)info.GetValue("Code", typeof(int));
       description = (string)info.GetValue("Description", typeof(string));
     }
 
