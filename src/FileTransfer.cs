@@ -181,7 +181,7 @@ namespace melnoLia.Client
       }
       catch (Exception e)
       {
-        return new VxmlReader(255, e.Message, resultExceptionAction, e);
+        return new VxmlReader(ResultCodeConstants.GeneralError, e.Message, resultExceptionAction, e);
       }
     }
 
@@ -339,13 +339,13 @@ namespace melnoLia.Client
       catch (WebException e)
       {
         if (e.Status == WebExceptionStatus.Timeout)
-          throw new ResultException(1, "Timeout waiting for response. Try again", e);
+          throw new ResultException(ResultCodeConstants.TimeoutWaitingForResponse, "Timeout waiting for response. Try again", e);
         else if (e.Status == WebExceptionStatus.ProtocolError && ((HttpWebResponse)e.Response).StatusCode == HttpStatusCode.ProxyAuthenticationRequired)
         {
           if (string.IsNullOrEmpty(CurrentSettings.ProxyUserName) || string.IsNullOrEmpty(CurrentSettings.ProxyPassword))
-            throw new ResultException(255, "Proxy is password protected. Update the melnoLia client configuration file and specify //DEFAULTS/PROXY_USERNAME and //DEFAULTS/PROXY_PASSWORD");
+            throw new ResultException(ResultCodeConstants.GeneralError, "Proxy is password protected. Update the melnoLia client configuration file and specify //DEFAULTS/PROXY_USERNAME and //DEFAULTS/PROXY_PASSWORD");
 
-          throw new ResultException(255, "Incorrect Proxy username / password. Update the melnoLia client configuration file and specify //DEFAULTS/PROXY_USERNAME and //DEFAULTS/PROXY_PASSWORD");
+          throw new ResultException(ResultCodeConstants.GeneralError, "Incorrect Proxy username / password. Update the melnoLia client configuration file and specify //DEFAULTS/PROXY_USERNAME and //DEFAULTS/PROXY_PASSWORD");
         }
         else
         {
@@ -363,10 +363,10 @@ namespace melnoLia.Client
                 }
               }
             }
-            throw new ResultException(255, e.Message);
+            throw new ResultException(ResultCodeConstants.GeneralError, e.Message);
           }
           else
-            throw new ResultException(255, e.InnerException.Message);
+            throw new ResultException(ResultCodeConstants.GeneralError, e.InnerException.Message);
         }
       }
       finally
@@ -534,13 +534,13 @@ namespace melnoLia.Client
       catch (WebException e)
       {
         if (e.Status == WebExceptionStatus.Timeout)
-          return new VxmlReader(1, "Timeout waiting for response. Try again", resultExceptionAction, e);
+          return new VxmlReader(ResultCodeConstants.TimeoutWaitingForResponse, "Timeout waiting for response. Try again", resultExceptionAction, e);
         else if (e.Status == WebExceptionStatus.ProtocolError && ((HttpWebResponse)e.Response).StatusCode == HttpStatusCode.ProxyAuthenticationRequired)
         {
           if (string.IsNullOrEmpty(CurrentSettings.ProxyUserName) || string.IsNullOrEmpty(CurrentSettings.ProxyPassword))
-            return new VxmlReader(255, "Proxy is password protected. Update the melnoLia client configuration file and specify //DEFAULTS/PROXY_USERNAME and //DEFAULTS/PROXY_PASSWORD", resultExceptionAction);
+            return new VxmlReader(ResultCodeConstants.GeneralError, "Proxy is password protected. Update the melnoLia client configuration file and specify //DEFAULTS/PROXY_USERNAME and //DEFAULTS/PROXY_PASSWORD", resultExceptionAction);
 
-          return new VxmlReader(255, "Incorrect Proxy username / password. Update the melnoLia client configuration file and specify //DEFAULTS/PROXY_USERNAME and //DEFAULTS/PROXY_PASSWORD", resultExceptionAction);
+          return new VxmlReader(ResultCodeConstants.GeneralError, "Incorrect Proxy username / password. Update the melnoLia client configuration file and specify //DEFAULTS/PROXY_USERNAME and //DEFAULTS/PROXY_PASSWORD", resultExceptionAction);
         }
         else
         {
@@ -556,10 +556,10 @@ namespace melnoLia.Client
                 }
               }
             }
-            return new VxmlReader(255, e.Message, resultExceptionAction);
+            return new VxmlReader(ResultCodeConstants.GeneralError, e.Message, resultExceptionAction);
           }
           else
-            return new VxmlReader(255, e.InnerException.Message, resultExceptionAction);
+            return new VxmlReader(ResultCodeConstants.GeneralError, e.InnerException.Message, resultExceptionAction);
 
         }
       }
@@ -569,7 +569,7 @@ namespace melnoLia.Client
       }
       catch (Exception e)
       {
-        return new VxmlReader(255, e.Message, resultExceptionAction, e);
+        return new VxmlReader(ResultCodeConstants.GeneralError, e.Message, resultExceptionAction, e);
       }
       finally
       {

@@ -53,16 +53,16 @@ namespace melnoLia.Client.Internal
       catch (WebException e)
       {
         if (e.Status == WebExceptionStatus.Timeout)
-          return new VxmlReader(1, "Timeout waiting for response. Try again", resultExceptionAction);
+          return new VxmlReader(ResultCodeConstants.TimeoutWaitingForResponse, "Timeout waiting for response. Try again", resultExceptionAction);
         else if (e.Status == WebExceptionStatus.ProtocolError && ((HttpWebResponse)e.Response).StatusCode == HttpStatusCode.ProxyAuthenticationRequired)
         {
           if (string.IsNullOrEmpty(CurrentSettings.ProxyUserName) || string.IsNullOrEmpty(CurrentSettings.ProxyPassword))
-            return new VxmlReader(255, "Proxy is password protected. Update the melnoLia client configuration file and specify //DEFAULTS/PROXY_USERNAME and //DEFAULTS/PROXY_PASSWORD", resultExceptionAction);
+            return new VxmlReader(ResultCodeConstants.GeneralError, "Proxy is password protected. Update the melnoLia client configuration file and specify //DEFAULTS/PROXY_USERNAME and //DEFAULTS/PROXY_PASSWORD", resultExceptionAction);
 
-          return new VxmlReader(255, "Incorrect Proxy username / password. Update the melnoLia client configuration file and specify //DEFAULTS/PROXY_USERNAME and //DEFAULTS/PROXY_PASSWORD", resultExceptionAction);
+          return new VxmlReader(ResultCodeConstants.GeneralError, "Incorrect Proxy username / password. Update the melnoLia client configuration file and specify //DEFAULTS/PROXY_USERNAME and //DEFAULTS/PROXY_PASSWORD", resultExceptionAction);
         }
         else if (e.Status == WebExceptionStatus.TrustFailure)
-          return new VxmlReader(255, e.Message, resultExceptionAction, e);
+          return new VxmlReader(ResultCodeConstants.GeneralError, e.Message, resultExceptionAction, e);
         else
         {
           if (e.InnerException == null)
@@ -77,17 +77,17 @@ namespace melnoLia.Client.Internal
                 }
               }
             }
-            return new VxmlReader(255, e.Message, resultExceptionAction);
+            return new VxmlReader(ResultCodeConstants.GeneralError, e.Message, resultExceptionAction);
           }
           else
-            return new VxmlReader(255, e.InnerException.Message, resultExceptionAction);
+            return new VxmlReader(ResultCodeConstants.GeneralError, e.InnerException.Message, resultExceptionAction);
         }
       }
       catch (Exception e)
       {
         // Unlike FileTransfer, a ResultException here, such as a missing certificate, loses its
         // own code and source and is reported as 255.
-        return new VxmlReader(255, e.Message, resultExceptionAction);
+        return new VxmlReader(ResultCodeConstants.GeneralError, e.Message, resultExceptionAction);
       }
       return new VxmlReader(stringResult, resultExceptionAction);
     }
