@@ -127,8 +127,8 @@ namespace melnoLia.Client
             {
                 // Client authentication counts as on only when the setting equals "yes" in any
                 // letter case. Any other text turns it off.
-                bool test = Internal.CurrentSettings.getClientAuthentication(gateway).ToLower().Equals("yes");                
-                vxmlWriter = new VxmlWriter(test, this.certificatePath, this.certificateFile, this.certificatePassword, this.certificateID);
+                bool clientAuthentication = Internal.CurrentSettings.getClientAuthentication(gateway).ToLower().Equals("yes");                
+                vxmlWriter = new VxmlWriter(clientAuthentication, this.certificatePath, this.certificateFile, this.certificatePassword, this.certificateID);
                 currentState = EnterpriseState.CertificateSetAndConstructXml;
             }
         }
@@ -178,8 +178,8 @@ namespace melnoLia.Client
                     // has thrown before this point in that case.
                     if (vxmlWriter != null) vxmlWriter.Dispose();
 
-                    bool test = Internal.CurrentSettings.getClientAuthentication(gateway).ToLower().Equals("yes");
-                    vxmlWriter = new VxmlWriter(test, this.certificatePath, this.certificateFile, this.certificatePassword, this.certificateID);
+                    bool clientAuthentication = Internal.CurrentSettings.getClientAuthentication(gateway).ToLower().Equals("yes");
+                    vxmlWriter = new VxmlWriter(clientAuthentication, this.certificatePath, this.certificateFile, this.certificatePassword, this.certificateID);
 
                     currentState = EnterpriseState.CertificateSetAndConstructXml;
                 }

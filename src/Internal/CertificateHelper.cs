@@ -113,15 +113,15 @@ namespace melnoLia.Client.Internal
       X509Store certStore = new X509Store(StoreName.My, StoreLocation.LocalMachine);
       certStore.Open(OpenFlags.ReadOnly);
 
-      X509Certificate2Collection cars = certStore.Certificates.Find(X509FindType.FindBySubjectName, subjectCN, false);
+      X509Certificate2Collection certCollection = certStore.Certificates.Find(X509FindType.FindBySubjectName, subjectCN, false);
       // Falls back to the ID in upper case within braces, and the CN comparison below accepts
       // either form.
-      if (cars.Count == 0) // CertID might be registered as upper case GUID
-        cars = certStore.Certificates.Find(X509FindType.FindBySubjectName, "{" + subjectCN.ToUpper() + "}", false);
+      if (certCollection.Count == 0) // CertID might be registered as upper case GUID
+        certCollection = certStore.Certificates.Find(X509FindType.FindBySubjectName, "{" + subjectCN.ToUpper() + "}", false);
 
       try
       {
-        X509Certificate2Enumerator enumerator = cars.GetEnumerator();
+        X509Certificate2Enumerator enumerator = certCollection.GetEnumerator();
         while (enumerator.MoveNext())
         {
           X509Certificate2 clientCertTemp = enumerator.Current;
@@ -157,14 +157,14 @@ namespace melnoLia.Client.Internal
 
     public static X509Certificate2 GetCertificate(string gateway, string certificatePath, string certificateFile, string certificatePassword, Guid certificateID)
     {
-      // Get CertificateSource from СredentialsSource tag
-      string credentialsSource = CurrentSettings.getCertificateSource(gateway);
+      // Get the certificate source from the <CertificateSource> tag
+      string certificateSource = CurrentSettings.getCertificateSource(gateway);
 
       //If did not find CertificateSource with key - tag <CertificateSource> in melnoLia.xml - certificatestore is used by default
-      if (string.IsNullOrEmpty(credentialsSource))
-        credentialsSource = "certificatestore";
+      if (string.IsNullOrEmpty(certificateSource))
+        certificateSource = "certificatestore";
 
-      if (credentialsSource.ToLower().Equals("certificatestore"))
+      if (certificateSource.ToLower().Equals("certificatestore"))
       {
         X509Certificate2 certTemp = CertificateHelper.LoadClientCertFromCertStore(certificateID);
         return certTemp;
