@@ -457,7 +457,7 @@ namespace melnoLia.Client
 
 
         // Get response from URL
-        tempFileName = System.IO.Path.GetTempFileName();
+        tempFileName = Path.GetTempFileName();
 
         string fullPath = CurrentSettings.RequestURI(gateway, downloadPath);
         Logging.DebugWriteLine("Download from {0} to {1}", fullPath, tempFileName);
@@ -508,10 +508,9 @@ namespace melnoLia.Client
           internalResult = input;
         else
         {
-          string outputFilename = pathFileName;
           // Removed first because both ExtractToFile and File.Move fail when the target exists;
           // File.Delete does not fail when the file is absent.
-          File.Delete(outputFilename);
+          File.Delete(pathFileName);
 
           // The extension of the requested name chooses the format: "out.zip" keeps the archive,
           // "out.csv" receives the single unzipped file.
@@ -519,15 +518,15 @@ namespace melnoLia.Client
           if (!zipped)
           {
             // Unzip the downloaded file and save it to specified path filename
-            Logging.DebugWriteLine("Unzipping {0} to {1}", tempFileName, outputFilename);
-            UnZipSingleFile(tempFileName, outputFilename);
+            Logging.DebugWriteLine("Unzipping {0} to {1}", tempFileName, pathFileName);
+            UnZipSingleFile(tempFileName, pathFileName);
             File.Delete(tempFileName);
           }
           else
           {
             // Just move the file (keeping zip intact) to the specified path filename
-            Logging.DebugWriteLine("Moving {0} to {1}", tempFileName, outputFilename);
-            File.Move(tempFileName, outputFilename);
+            Logging.DebugWriteLine("Moving {0} to {1}", tempFileName, pathFileName);
+            File.Move(tempFileName, pathFileName);
           }
         }
       }

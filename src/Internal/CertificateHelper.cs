@@ -166,8 +166,7 @@ namespace melnoLia.Client.Internal
 
       if (certificateSource.ToLower().Equals("certificatestore"))
       {
-        X509Certificate2 certTemp = CertificateHelper.LoadClientCertFromCertStore(certificateID);
-        return certTemp;
+        return CertificateHelper.LoadClientCertFromCertStore(certificateID);
       }
       else
       {
@@ -197,8 +196,7 @@ namespace melnoLia.Client.Internal
         if (GuidUtils.IsEmpty(certificateID))
           throw new ResultException("Certificate Id not set");
 
-        X509Certificate2 certTemp = CertificateHelper.LoadClientCertFromFile(certificatePath, certificateFile, certificatePassword, certificateID);
-        return certTemp;
+        return CertificateHelper.LoadClientCertFromFile(certificatePath, certificateFile, certificatePassword, certificateID);
       }
     }
 
@@ -208,8 +206,7 @@ namespace melnoLia.Client.Internal
     /// </summary>
     internal static bool DoesClientCertificateExist(string gateway, string certificatePath, string certificateFile, string certificatePassword, Guid certificateID)
     {
-      X509Certificate2 certClient = CertificateHelper.GetCertificate(gateway, certificatePath, certificateFile, certificatePassword, certificateID);
-      return (certClient != null);
+      return CertificateHelper.GetCertificate(gateway, certificatePath, certificateFile, certificatePassword, certificateID) != null;
     }
 
 

@@ -143,9 +143,8 @@ namespace melnoLia.Client.Internal
       }
 
       // Get response for standard request
-      HttpWebResponse response = (HttpWebResponse)request.GetResponse();
       // The caller owns the response and must dispose it, as Execute does with using.
-      return response;
+      return (HttpWebResponse)request.GetResponse();
     }
 
 
