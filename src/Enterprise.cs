@@ -34,12 +34,12 @@ namespace melnoLia.Client
         /// gives a more specific message for the usual missed call, then the general check catches
         /// any other mismatch.
         /// </summary>
-        private void ensureState(EnterpriseState ensureState)
+        private void ensureState(EnterpriseState requiredState)
         {
-            switch (ensureState)
+            switch (requiredState)
             {
                 case EnterpriseState.Reset:
-                    if (currentState != ensureState) 
+                    if (currentState != requiredState) 
                         Internal.Logging.LogAndThrow("reset() must be called before this method is allowed");
                     break;
                 case EnterpriseState.CertificateSetAndConstructXml:
@@ -56,8 +56,8 @@ namespace melnoLia.Client
                         Internal.Logging.LogAndThrow("execute() or executeAsync() must be called before this method is allowed");
                     break;
             }
-            if (currentState != ensureState) 
-                Internal.Logging.LogAndThrow("Method is not applicable in the currentState (" + currentState.ToString() + ", requires " + ensureState.ToString() + ")");
+            if (currentState != requiredState) 
+                Internal.Logging.LogAndThrow("Method is not applicable in the currentState (" + currentState.ToString() + ", requires " + requiredState.ToString() + ")");
         }
 
         public event EnterpriseEventHandler OnExecuteCompleted;
